@@ -184,7 +184,7 @@ namespace MultiplePayment
             }
             var request = new InquiryRequest(merchantKey, merchantId, storeId)
             {
-                InquiryType = "P", //PosInquiry 預設交易查詢的資料類別
+                InquiryType = inquiryType, //PosInquiry 預設交易查詢的資料類別
                 GatewayTradeNo = gatewayTradeNo,
                 MerchantTradeNo = merchantTradeNo,
                 PosId = posId,
@@ -641,11 +641,10 @@ namespace MultiplePayment
                 };
                 try
                 {
-                    // The request JSON is read back into a Request to recover MerchantTradeNo; if
-                    // that fails, the field stays null and the output line has nothing after the
+                    // MerchantTradeNo is read from the request JSON; with no request (a date
+                    // error) the field stays null and the output line has nothing after the
                     // equals sign.
-                    var request = Newtonsoft.Json.JsonConvert.DeserializeObject<Request>(requestString);
-                    serviceResult.MerchantTradeNo = request.MerchantTradeNo;
+                    serviceResult.MerchantTradeNo = JObject.Parse(requestString)["MerchantTradeNo"]?.ToString();
                 }
                 catch (Exception ex) { }
 
