@@ -387,8 +387,8 @@ namespace MultiplePayment
             /// </summary>
             public System.DateTime SendTime { get; set; } = System.DateTime.Now;
 
-            protected readonly string prdUrl = "https://pos.jkopay.com";
-            protected readonly string uatUrl = "https://uat-pos.jkopay.app";
+            protected readonly string prdUrl = Environment.GetEnvironmentVariable("JKOPAY_PRD_URL") ?? "https://pos.jkopay.com";
+            protected readonly string uatUrl = Environment.GetEnvironmentVariable("JKOPAY_UAT_URL") ?? "https://uat-pos.jkopay.app";
 
             protected readonly Dictionary<string, object> requestDictionary = new Dictionary<string, object>();
 
