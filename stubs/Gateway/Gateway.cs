@@ -23,6 +23,8 @@ namespace Stubs
             public string Status;
         }
 
+        private static readonly string[] TradeTypes = { "Payment", "Cancel", "Refund", "Inquiry" };
+
         private readonly HttpListener listener = new HttpListener();
         private readonly string basePath;
         private readonly string testKey;
@@ -57,8 +59,7 @@ namespace Stubs
                 var context = listener.GetContext();
                 // {key or Test}/{trade type} below the prefix
                 var segments = context.Request.Url.AbsolutePath.Substring(basePath.Length).Split('/');
-                var types = new[] { "Payment", "Cancel", "Refund", "Inquiry" };
-                if (context.Request.HttpMethod != "POST" || segments.Length != 2 || !types.Contains(segments[1]))
+                if (context.Request.HttpMethod != "POST" || segments.Length != 2 || !TradeTypes.Contains(segments[1]))
                 {
                     context.Response.StatusCode = 404;
                     context.Response.Close();
