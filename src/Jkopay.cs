@@ -35,7 +35,9 @@ namespace MultiplePayment
                 Directory.CreateDirectory(logDirectory);
             }
             // Each instance replaces the global Serilog logger, so the most recently constructed
-            // instance decides the log settings for the whole process.
+            // instance decides the log settings for the whole process; the previous one is closed
+            // first so that its files are free for the new sinks.
+            Log.CloseAndFlush();
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
                 .WriteTo.File(
@@ -568,6 +570,11 @@ namespace MultiplePayment
                 {
                     Log.Error(exception, "[" + sLogTitle + "] Exception:" + exception.Message);
                     return ServiceResult.Fail(tradeType, "9999", exception.Message, json);
+                }
+                finally
+                {
+                    stringContent.Dispose();
+                    httpClient.Dispose();
                 }
             }
         }
