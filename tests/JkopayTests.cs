@@ -91,11 +91,12 @@ namespace MultiplePayment.Tests
                 Assert.Equal("9004", Field(result.Item2, "Code"));
                 Assert.Equal(result.Item1, Field(result.Item2, "TradeType"));
             }
-            Assert.Contains("[Error] [Refund]日期格式異常:20261332 11:30", ReadShared(Path.Combine(Field(jkopay.Ping(), "LogDirectory"), "error.log")));
+            var errorLog = Path.Combine(Field(jkopay.Ping(), "LogDirectory"), "error.log");
+            Assert.Contains("[Error] [Refund]日期格式異常:20261332 11:30", ReadShared(errorLog));
 
             // A second instance in the same process still writes to error.log.
             new Jkopay().Inquiry("", "M001", "S001", "P", "", "A2", "POS1", "20261213", "99:99");
-            Assert.Contains("[Error] [Inquiry]日期格式異常:20261213 99:99", ReadShared(Path.Combine(Field(jkopay.Ping(), "LogDirectory"), "error.log")));
+            Assert.Contains("[Error] [Inquiry]日期格式異常:20261213 99:99", ReadShared(errorLog));
         }
 
         [Fact]
