@@ -108,10 +108,10 @@ namespace MultiplePayment
                 return serviceResult.ToIni();
             }
             //在返回报错时查询一次订单
-            var tradeType = "P";
+            var inquiryType = "P";
             // The inquiry reuses the same trade numbers and date and time strings as the payment,
             // and its result replaces the payment result returned to the caller.
-            return Inquiry(merchantKey, merchantId, storeId, tradeType, gatewayTradeNo, merchantTradeNo, posId, tradeDate, tradeTime);
+            return Inquiry(merchantKey, merchantId, storeId, inquiryType, gatewayTradeNo, merchantTradeNo, posId, tradeDate, tradeTime);
         }
 
         public string Cancel(string merchantKey, string merchantId, string storeId, string storeName, string gatewayTradeNo, string merchantTradeNo, string posId, string tradeDate, string tradeTime, string cardToken, int tradeAmount, int unRedeem, string remark, string extra1, string extra2)
@@ -120,8 +120,8 @@ namespace MultiplePayment
             if (posTradeTime == default(DateTime))
             {
                 Log.Error("[Cancel]日期格式異常:" + tradeDate + " " + tradeTime);
-                var Result = ServiceResult.Fail(TradeType.Cancel, "9004", "日期格式異常:" + tradeDate + " " + tradeTime, string.Empty);
-                return Result.ToIni();
+                var result = ServiceResult.Fail(TradeType.Cancel, "9004", "日期格式異常:" + tradeDate + " " + tradeTime, string.Empty);
+                return result.ToIni();
             }
             var request = new CancelRequest(merchantKey, merchantId, storeId)
             {
@@ -477,10 +477,9 @@ namespace MultiplePayment
                         builder.Append(hashByte.ToString("x2"));
                     }
 
-                    string delimitedString = builder.ToString();
                     // Sign is added after hashing, so it is not part of its own input, and it is
                     // still serialized with the other fields in the posted body.
-                    orderedRequestDictionary.Add("Sign", delimitedString);
+                    orderedRequestDictionary.Add("Sign", builder.ToString());
                 }
 
                 // The body is sent indented while the hash was taken over the unindented form, so
