@@ -387,7 +387,7 @@ namespace MultiplePayment
             /// <summary>
             /// SendTime is taken when the request object is created, not when it is posted.
             /// </summary>
-            public System.DateTime SendTime { get; set; } = System.DateTime.Now;
+            public DateTime SendTime { get; set; } = DateTime.Now;
 
             protected readonly string prdUrl = Environment.GetEnvironmentVariable("JKOPAY_PRD_URL") ?? "https://pos.jkopay.com";
             protected readonly string uatUrl = Environment.GetEnvironmentVariable("JKOPAY_UAT_URL") ?? "https://uat-pos.jkopay.app";
@@ -510,7 +510,7 @@ namespace MultiplePayment
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 string json = GetRequestJson();
-                var stringContent = new StringContent(json, Encoding.UTF8, "application/json"); ;
+                var stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 // The trade type enum name becomes the last path segment, so renaming an enum
                 // member changes the endpoint that is called.
                 string url = string.Format("{0}/{1}", BaseUrl, tradeType);
@@ -652,7 +652,7 @@ namespace MultiplePayment
                     // equals sign.
                     serviceResult.MerchantTradeNo = JObject.Parse(requestString)["MerchantTradeNo"]?.ToString();
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
 
 
                 return serviceResult;
@@ -690,7 +690,7 @@ namespace MultiplePayment
                         }
                         output.Append(requestStringBuilder);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // 处理解析 RequestString 时可能发生的异常
                     }
@@ -710,7 +710,7 @@ namespace MultiplePayment
                         }
                         output.Append(responseStringBuilder);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // 处理解析 ResponseString 时可能发生的异常
                     }
